@@ -26,6 +26,10 @@ public static class Morse
     /// <summary>The text of one element group, or null when the group is not in the table.</summary>
     public static string? Decode(string code) => ByCode.TryGetValue(code, out var t) ? t : null;
 
+    /// <summary>The elements of one character for the sender, or null when it is not in the table.</summary>
+    public static string? Code(char c) => ByText.TryGetValue(char.ToUpperInvariant(c).ToString(), out var k) ? k : null;
+    private static readonly Dictionary<string, string> ByText = Table.ToDictionary(t => t.Text, t => t.Code);
+
     /// <summary>
     /// Turns a raw element string into text: each space-separated group of '.' and '-' becomes its
     /// character; a group not in the table is left as received.
