@@ -422,7 +422,7 @@ namespace CwDecoder
             _tx = on;
             btnPulse.Content = on ? "TRANSMISSION... (SPACE)" : "PTT (SPACE)";
             if (on) SetState("TX", "#000000", "#e0a800", "#ffd45a");
-            else if (_waveIn != null) SetState("ACTIVE", "#3ddc84", "#06210f", "#1e5836");
+            else if (_waveIn != null) SetState("ATTIVO", "#3ddc84", "#06210f", "#1e5836");
             else SetState("OFF", "#ff4136", "#1b0a09", "#6a1f1b");
         }
 
