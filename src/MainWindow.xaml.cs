@@ -229,10 +229,8 @@ public partial class MainWindow : Window
     {
         if (_cat.State != RadioState.Off)
         {
-            _keyer.Stop();
-            _cat.Close();
+            CatOff();
             btnCat.Content = "CAT ON";
-            _vox?.SetTx(false);
             return;
         }
         if (cbPort.SelectedItem is not string port ||
@@ -248,6 +246,16 @@ public partial class MainWindow : Window
             _cat.Close();
             MessageBox.Show(this, "Unable to open " + port + ": " + ex.Message, "CAT", MessageBoxButton.OK, MessageBoxImage.Error);
         }
+    }
+
+    /// <summary>Never leaves the radio keyed: the sender stops and PTT drops before the link closes.</summary>
+    private void CatOff()
+    {
+        _keyer.Stop();
+        _pttByKeyer = false;
+        if (_cat.Tx) _cat.SetPtt(false);
+        _cat.Close();
+        _vox?.SetTx(false);
     }
 
     private void CbVfo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -469,9 +477,8 @@ public partial class MainWindow : Window
         _vox?.Close();
         _timer.Stop();
         SaveSettings();
-        _keyer.Stop();
+        CatOff();
         _tone.Stop();
         _in.Stop();
-        _cat.Close();
     }
 }
