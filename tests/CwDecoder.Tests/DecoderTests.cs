@@ -52,15 +52,34 @@ public class DecoderTests
 
     [Theory]
     [InlineData(20)]
-    [InlineData(8)]
-    [InlineData(40)]
+    [InlineData(5)]
+    [InlineData(50)]
     public void DecodesCwAtAnySpeedWithNoSetting(int wpm)
     {
         var eng = new SpectrumEngine();
         eng.Start(48000);
         eng.SetCenter(8);
         Feed(eng, "CQ CQ DE IK2ABC IK2ABC", wpm, 0.3, 0.05);
-        Assert.Contains("CQ DE IK2ABC", Rx(eng));
+        int v = -1;
+        Assert.True(eng.TryGetRx(ref v, out var done, out var live, out bool locked));
+        Assert.Contains("CQ DE IK2ABC", done + live);
+        Assert.True(locked);   // the speed held steady
+    }
+
+    [Fact]
+    public void LongLinesAndSilenceMoveTheTextToTheRxLogOnce()
+    {
+        var eng = new SpectrumEngine();
+        eng.Start(48000);
+        eng.SetCenter(8);
+        Feed(eng, "CQ CQ CQ DE IK2ABC IK2ABC IK2ABC IK2ABC PSE K", 30, 0.3, 0.05);
+        for (int i = 0; i < 3; i++) Feed(eng, "", 30, 0, 0.05);   // a long silence
+        eng.Housekeeping();
+        int v = -1;
+        eng.TryGetRx(ref v, out var done, out var live, out _);
+        Assert.Equal("", live);
+        Assert.Contains("CQ DE IK2ABC IK2ABC IK2ABC IK2ABC PSE K", done);
+        Assert.Equal(4, done.Split("IK2ABC").Length - 1);
     }
 
     [Fact]
