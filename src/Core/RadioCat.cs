@@ -25,8 +25,9 @@ public class RadioCat : IDisposable
     private long _freq;
     public long FreqHz => Interlocked.Read(ref _freq);
     /// <summary>Meter on the 0..241 count (S9 = 120); while transmitting, Icom's RF power 0..213.</summary>
-    public volatile float Meter;
-    public volatile bool Tx;
+    public double Meter { get; private set; }
+    private volatile bool _tx;
+    public bool Tx { get => _tx; private set => _tx = value; }
 
     /// <summary>8 data bits, no parity, the model's stop bits.</summary>
     public void Open(string port, RadioModel model, int baud)
@@ -184,7 +185,7 @@ public class RadioCat : IDisposable
                 break;
         }
         if (m < 0) return false;
-        Meter = (float)m;
+        Meter = m;
         return true;
     }
 
