@@ -56,12 +56,12 @@ public partial class MainWindow : Window
         var trial = TrialGuard.Check();
         if (trial.Status != TrialGuard.TrialStatus.Ok)
         {
-            MessageBox.Show(TrialGuard.Message(trial), "CW STATION", MessageBoxButton.OK, MessageBoxImage.Stop);
+            MessageBox.Show(TrialGuard.Message(trial), "DEMO", MessageBoxButton.OK, MessageBoxImage.Stop);
             Environment.Exit(1);
         }
 
         InitializeComponent();
-        Title = $"CW STATION - DEMO: {Math.Ceiling(trial.DaysLeft):0} days left";
+        Title = $"CW Decoder - DEMO: {Math.Ceiling(trial.DaysLeft):0} days left";
         _in = new AudioInput(_eng);
         _keyer = new CwKeyer(_tone.Key);
         // Ended comes on the keyer's thread; BeginInvoke, so a Stop on the UI thread never waits on it.
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             _in.Stop();
-            MessageBox.Show(this, "Unable to start the audio input: " + ex.Message, "CW STATION", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, "Unable to start the audio input: " + ex.Message, "AUDIO", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, "Unable to open the audio output: " + ex.Message, "CW STATION", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, "Unable to open the audio output: " + ex.Message, "AUDIO", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
         // CAT CW where the radio sends it, the tone then as sidetone; else PTT around the keyed tone,
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
 
     /// <summary>Beside the phone window's VOXPHONE.TXT, in the same key=value form.</summary>
     private static string CfgPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CW-DALMELIN", "STATION.TXT");
+        Path.Combine(Path.GetDirectoryName(VoxPhoneWindow.CfgPath())!, "STATION.TXT");
 
     private static string D(double v) => v.ToString("R", CultureInfo.InvariantCulture);
 
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
         try
         {
             var sb = new StringBuilder();
-            sb.AppendLine("# CW STATION - impostazioni");
+            sb.AppendLine("# STAZIONE - impostazioni");
             sb.AppendLine("in=" + (cbIn.SelectedItem as string));
             sb.AppendLine("out=" + (cbOut.SelectedItem as string));
             sb.AppendLine("radio=" + Model.DisplayName);

@@ -86,7 +86,7 @@ namespace CwDecoder
             UpdateAll();
         }
 
-        private static string CfgPath() =>
+        internal static string CfgPath() =>
             System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                          "CW-DALMELIN", "VOXPHONE.TXT");
 
