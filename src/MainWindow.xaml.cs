@@ -32,7 +32,6 @@ public partial class MainWindow : Window
     private readonly LogBook _log = new();
     private LogWindow? _logWin;
     private VoxPhoneWindow? _vox;
-    private RadioModel _catModel = RadioCatalog.Default;
     private bool _pttByKeyer;
     private bool _ready;
 
@@ -237,8 +236,7 @@ public partial class MainWindow : Window
             !int.TryParse(cbBaud.Text, NumberStyles.None, CultureInfo.InvariantCulture, out int baud)) return;
         try
         {
-            _catModel = Model;
-            _cat.Open(port, _catModel, baud);
+            _cat.Open(port, Model, baud);
             btnCat.Content = "CAT OFF";
         }
         catch (Exception ex)
@@ -297,7 +295,7 @@ public partial class MainWindow : Window
         // which goes to the radio's audio input; with no link, the tone alone.
         if (_cat.State == RadioState.Online)
         {
-            if (!(_catModel.CwViaCat && _cat.SendCw(text))) { _cat.SetPtt(true); _pttByKeyer = true; }
+            if (!_cat.SendCw(text)) { _cat.SetPtt(true); _pttByKeyer = true; }
         }
         _keyer.Send(text, (int)kWpm.Value);
     }

@@ -175,13 +175,10 @@ public class RadioCat : IDisposable
                 var b = Legacy(new byte[4], 0xE7, 1);
                 if (b != null) m = SCount(b[0] & 0x0F, 9, 15);
                 break;
-            case RadioProtocol.Kenwood:
-                var k = Ascii("SM0;", "SM0");
-                if (k != null && int.TryParse(k.AsSpan(3, k.Length - 4), NumberStyles.None, CultureInfo.InvariantCulture, out int kv)) m = SCount(kv, 15, 30);
-                break;
             default:
                 var y = Ascii("SM0;", "SM0");
-                if (y != null && int.TryParse(y.AsSpan(3, y.Length - 4), NumberStyles.None, CultureInfo.InvariantCulture, out int yv)) m = SCount(yv, 127, 255);
+                if (y != null && int.TryParse(y.AsSpan(3, y.Length - 4), NumberStyles.None, CultureInfo.InvariantCulture, out int yv))
+                    m = _model.Protocol == RadioProtocol.Kenwood ? SCount(yv, 15, 30) : SCount(yv, 127, 255);
                 break;
         }
         if (m < 0) return false;
