@@ -467,9 +467,10 @@ namespace CwDecoder
             {
                 if (child is T t) return t;
                 // VisualTreeHelper.GetParent accepts only Visual or Visual3D; other elements are
-                // walked through their logical parent.
+                // walked through their logical parent. A drop-down's popup root has no visual
+                // parent, so its logical parent (the Popup inside the combo box) continues the walk.
                 child = (child is System.Windows.Media.Visual || child is System.Windows.Media.Media3D.Visual3D)
-                    ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+                    ? VisualTreeHelper.GetParent(child) ?? LogicalTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
             }
             return null;
         }
@@ -563,7 +564,8 @@ namespace CwDecoder
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            if (_spaceHold) { _spaceHold = false; RequestPtt(false); }
+            // A PTT keyed by the button is dropped too: once closed, nothing here can release it.
+            if (_spaceHold || _tx) { _spaceHold = false; RequestPtt(false); }
             // The timer is stopped before StopAudio so no tick reads a processor being torn down.
             _timer.Stop();
             SaveConfig();

@@ -181,6 +181,10 @@ public class Knob : FrameworkElement
         if (_drag) { _drag = false; ReleaseMouseCapture(); }
     }
 
+    // Capture lost mid-drag (another window took it) means no button-up will arrive, so the drag
+    // ends here.
+    protected override void OnLostMouseCapture(MouseEventArgs e) => _drag = false;
+
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {
         bool fine = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;

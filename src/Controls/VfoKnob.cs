@@ -193,6 +193,10 @@ public class VfoKnob : FrameworkElement
         e.Handled = true;
     }
 
+    // Capture lost mid-drag (e.g. the window deactivated) means no button-up will arrive, so the
+    // drag ends here and hovering no longer turns the knob.
+    protected override void OnLostMouseCapture(MouseEventArgs e) => _drag = false;
+
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {
         // A standard notch is 120. Smaller deltas from fine-grained wheels would divide to 0, so
@@ -463,9 +467,9 @@ public class VfoKnob : FrameworkElement
         for (int i = 0; i < segs; i++)
         {
             double a0 = i * stepA;
-            // The factor scales the end angle, so the overlap grows with i: slice 0 ends at 3.06°
-            // and slice 119 at 367.2°.
-            double a1 = (i + 1) * stepA * 1.02;             // un filo di sovrapposizione anti-artefatti
+            // Each slice is 2% wider than its step, so the overlap stays the same all round:
+            // slice 0 ends at 3.06° and slice 119 at 360.06°.
+            double a1 = a0 + stepA * 1.02;                  // un filo di sovrapposizione anti-artefatti
             double midA = (a0 + a1) / 2;
             // The cosine of twice the angle gives two bright and two dark lobes around the disc,
             // and the 6× term adds fainter bands.
