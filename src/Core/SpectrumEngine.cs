@@ -72,7 +72,7 @@ public class SpectrumEngine : IRxSink
     // operating point
     private int _center = 10;
     /// <summary>
-    /// -1 means no window has been built yet, so the first P() call builds one.
+    /// -1 means no window has been built yet, so the first OperatingPoint() call builds one.
     /// </summary>
     private int _winS = -1;
 
@@ -145,7 +145,7 @@ public class SpectrumEngine : IRxSink
                 // snap to the strongest bin of the local cluster
                 float best = _trkPk[Math.Clamp(c, 0, NB - 1)];
                 // Snap candidates stay within 1..NB-2. An out-of-range click is clamped later by
-                // P().
+                // OperatingPoint().
                 for (int b = Math.Max(1, c - 2); b <= Math.Min(NB - 2, c + 2); b++)
                     if (_trkPk[b] > best) { best = _trkPk[b]; c = b; }
             }
@@ -158,8 +158,8 @@ public class SpectrumEngine : IRxSink
     /// <summary>
     /// Returns the clamped bin, not the raw _center.
     /// </summary>
-    public int Center { get { lock (Sync) return P().c; } }
-    public int FirstBinOfWindow() { lock (Sync) return P().ws; }
+    public int Center { get { lock (Sync) return OperatingPoint().c; } }
+    public int FirstBinOfWindow() { lock (Sync) return OperatingPoint().ws; }
 
     // ---------- lifecycle ----------
     public void Start(int sampleRate)
@@ -278,7 +278,7 @@ public class SpectrumEngine : IRxSink
     /// <summary>If the operating bin has moved, restarts cleanly.</summary>
     private void OnCenterChange()
     {
-        int c = P().c;
+        int c = OperatingPoint().c;
         // The comparison uses the clamped bin, so a centre that clamps to the same bin causes no
         // reset.
         if (c != _lastDecodedBin) { _lastDecodedBin = c; ResetDecoders(); }
@@ -290,7 +290,7 @@ public class SpectrumEngine : IRxSink
     /// The old window is kept while the bin remains at least 6 bins inside it, to avoid
     /// shifting every time it crosses the middle; a new window is built only at the edge.
     /// </summary>
-    private (int c, int ws, int emS, int emE, int sqv) P()
+    private (int c, int ws, int emS, int emE, int sqv) OperatingPoint()
     {
         int c = Math.Max(0, Math.Min(NB - 1, _center));
         // Hysteresis: with _winS = 52 (window 52..147) the window stays put while c is in 58..141.
@@ -306,7 +306,7 @@ public class SpectrumEngine : IRxSink
     private void AutoTrackStep()
     {
         if (!_autoTrack || !_running) return;
-        int c0 = P().c;
+        int c0 = OperatingPoint().c;
         // Range in bins, at least 1. For example 500 Hz / 93.75 Hz gives 5 bins.
         int range = Math.Max(1, (int)Math.Round(_trackRangeHz / (_fs / (double)NFFT)));
         // Candidates are kept at least 2 bins away from DC and from the top edge.
@@ -332,7 +332,7 @@ public class SpectrumEngine : IRxSink
     }
     private void MoveCenter(int nc)
     {
-        int o = P().c;
+        int o = OperatingPoint().c;
         _center = nc;
         // The handler follows the signal to the new bin instead of being reset. Setting
         // _lastDecodedBin keeps a later OnCenterChange from retiring it.
@@ -397,7 +397,7 @@ public class SpectrumEngine : IRxSink
         if (_specCount % 25 == 0) AutoTrackStep();
 
         // ONLY the operating bin gets a decoder
-        var (c, ws, emS, emE, sq) = P();
+        var (c, ws, emS, emE, sq) = OperatingPoint();
         // 0 disables squelch. Otherwise the handler is flagged when its Agc is below noise ×
         // 10^(sq/20).
         double floor = sq > 0 ? _noise * Math.Pow(10, sq / 20.0) : 0;
@@ -424,7 +424,7 @@ public class SpectrumEngine : IRxSink
         var row = new float[WIN];
         for (int j = 0; j < WIN; j++)
         {
-            // start + j stays below NB because P() limits ws to NB - WIN.
+            // start + j stays below NB because OperatingPoint() limits ws to NB - WIN.
             row[j] = (float)Db(_mag[start + j]);
             mn = Math.Min(mn, row[j]);
         }
@@ -458,7 +458,7 @@ public class SpectrumEngine : IRxSink
             // smoothDest must hold at least NB values.
             Array.Copy(_smoothMag, smoothDest, NB);
             dbMin = _dbMin;
-            var p = P(); start = p.ws; em0 = p.emS; em1 = p.emE; fs = _fs;
+            var p = OperatingPoint(); start = p.ws; em0 = p.emS; em1 = p.emE; fs = _fs;
         }
     }
 
