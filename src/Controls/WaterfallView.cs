@@ -19,7 +19,7 @@ public class WaterfallView : FrameworkElement
     private const int W = 768, H = 320, BW = 8;
     private const int Black = -16777216;
 
-    private readonly WriteableBitmap _bmp = new(768, 320, 96, 96, PixelFormats.Bgra32, null);
+    private readonly WriteableBitmap _bmp = new(W, H, 96, 96, PixelFormats.Bgra32, null);
     private readonly int[] _pix = new int[W * H];
     private bool _dirty;
     private int _lastWinS = -1;
@@ -96,9 +96,9 @@ public class WaterfallView : FrameworkElement
         // -1 means there is no previous row, so the first row after Clear never shifts.
         if (_lastWinS >= 0 && _lastWinS != r.S)
         {
-            // W / 96 = 8 px per bin. If the start moves from 100 to 98, old bins sit two columns
+            // W / WIN = 8 px per bin. If the start moves from 100 to 98, old bins sit two columns
             // further right, so dx = +16.
-            int dx = (int)Math.Round((_lastWinS - r.S) * (double)W / 96);
+            int dx = (int)Math.Round((_lastWinS - r.S) * (double)W / SpectrumEngine.WIN);
             // A shift of a full width or more leaves no old pixel on screen, so the history is
             // cleared instead.
             if (Math.Abs(dx) < W) ShiftHorizontal(dx);
@@ -108,12 +108,12 @@ public class WaterfallView : FrameworkElement
 
         // This scrolls the history down one row, dropping the last, before row 0 is rewritten.
         Array.Copy(_pix, 0, _pix, W, W * (H - 1));
-        const int n = 96;
+        const int n = SpectrumEngine.WIN;
         for (int sx = 0; sx < W; sx++)
         {
             // sx = 4 gives t = 0 and sx = 12 gives t = 1, and the outer 4 pixels on each side hold
             // the edge columns. r.Db needs at least 96 values.
-            double t = Math.Clamp((sx + 0.5) / 8.0 - 0.5, 0, n - 1);
+            double t = Math.Clamp((sx + 0.5) / BW - 0.5, 0, n - 1);
             int i0 = (int)t;
             int i1 = Math.Min(n - 1, i0 + 1);
             double f = t - i0;
@@ -139,7 +139,7 @@ public class WaterfallView : FrameworkElement
         dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, ActualWidth, ActualHeight));
         dc.DrawImage(_bmp, new Rect(0, 0, ActualWidth, ActualHeight));
 
-        double scale = ActualWidth / 96.0;
+        double scale = ActualWidth / SpectrumEngine.WIN;
         double x = MarkerFrom * scale;
         double w = Math.Max(3, MarkerCount * scale);
         dc.DrawRectangle(MarkFill, null, new Rect(x, 0, w, ActualHeight));
@@ -153,7 +153,7 @@ public class WaterfallView : FrameworkElement
         // The column is px / ActualWidth × 96, so on a 384 px wide control x = 100 gives column
         // 25.
         int bin = WindowStart + (int)Math.Floor(px / ActualWidth * W / BW);
-        bin = Math.Max(0, Math.Min(255, bin));
+        bin = Math.Max(0, Math.Min(SpectrumEngine.NB - 1, bin));
         BinClicked?.Invoke(bin);
         e.Handled = true;
     }
