@@ -50,7 +50,7 @@ public class WaterfallView : FrameworkElement
     }
 
     /// <summary>Valore normalizzato [0,1] ⇒ colore su una scala a cinque tappe (dal blu notte al bianco).</summary>
-    private static int Color3(double t)
+    private static int HeatColor(double t)
     {
         t = Math.Clamp(t, 0, 1);
         double u = t * 4;
@@ -118,8 +118,8 @@ public class WaterfallView : FrameworkElement
             int i1 = Math.Min(n - 1, i0 + 1);
             double f = t - i0;
             double v = r.Db[i0] + (r.Db[i1] - r.Db[i0]) * f;
-            // span should be positive; Color3 clamps levels outside DbMin..DbMin+span.
-            _pix[sx] = Color3((v - r.DbMin) / span);
+            // span should be positive; HeatColor clamps levels outside DbMin..DbMin+span.
+            _pix[sx] = HeatColor((v - r.DbMin) / span);
         }
         _dirty = true;
     }
