@@ -149,10 +149,10 @@ public class VfoKnob : FrameworkElement
 
     protected virtual double KnobR      => Math.Max(10, (ActualHeight - DialH - Gap) / 2 - 2);
     /// <summary>
-    /// 38 is DialH + Gap, with the knob 2 px below that. At the default 132 px height the radius is
+    /// The knob sits 2 px below the dial and its gap. At the default 132 px height the radius is
     /// (132 - 34 - 4) / 2 - 2 = 45 and the centre Y is 85, leaving 2 px at the bottom.
     /// </summary>
-    protected virtual Point  KnobCenter => new(ActualWidth / 2, 38 + KnobR + 2);
+    protected virtual Point  KnobCenter => new(ActualWidth / 2, DialH + Gap + KnobR + 2);
 
     private double MouseAngle(Point p)
     {
