@@ -95,14 +95,14 @@ namespace CwDecoder.Controls
         {
             var c = KnobCenter;
             double R = KnobR;
-            double rOutArc = R + 6;          // r interno della banda
-            double rInArc  = R + 25;         // r esterno della banda
+            double rInArc  = R + 6;          // r interno della banda
+            double rOutArc = R + 25;         // r esterno della banda
             // settore incavato dietro la scala
-            var pitI = Sector(c, rOutArc - 2, rInArc + 2, -HalfWin - 3, HalfWin + 3);
+            var pitI = Sector(c, rInArc - 2, rOutArc + 2, -HalfWin - 3, HalfWin + 3);
             dc.DrawGeometry(Sb(255, 8, 9, 10), new Pen(Sb(255, 74, 80, 84), 1.0), pitI);
 
             // banda curva della scala con bagliore
-            var band = Sector(c, rOutArc, rInArc, -HalfWin, +HalfWin);
+            var band = Sector(c, rInArc, rOutArc, -HalfWin, +HalfWin);
             dc.DrawGeometry(Sb(255, 22, 8, 4), null, band);
             var bandGlow = new RadialGradientBrush
             {
@@ -123,8 +123,8 @@ namespace CwDecoder.Controls
             var majP = new Pen(goldBr, 1.5);
             var minP = new Pen(goldBr, 1.1);
             var tinyP = new Pen(goldBr, 0.8);
-            double rD = rInArc;        // ancoraggio tacche (bordo esterno della banda)
-            double rT = rOutArc + 7;   // raggio del testo delle tacche maggiori
+            double rD = rOutArc;       // ancoraggio tacche (bordo esterno della banda)
+            double rT = rInArc + 7;    // raggio del testo delle tacche maggiori
             // With no frequency to show, a dashed placeholder takes the place of the scale.
             if (_shown > 0)
             {
@@ -168,7 +168,7 @@ namespace CwDecoder.Controls
             else
             {
                 var nt = Txt("- - - . - - -", 8.5, goldBr, TfBold);
-                dc.DrawText(nt, new Point(c.X - nt.Width / 2, c.Y - (rOutArc + rInArc) / 2 - nt.Height / 2));
+                dc.DrawText(nt, new Point(c.X - nt.Width / 2, c.Y - (rInArc + rOutArc) / 2 - nt.Height / 2));
             }
 
             // sfumatura scura ai lati + riflesso del vetro
@@ -186,8 +186,8 @@ namespace CwDecoder.Controls
             // collimatore rosso centrale: alone + filo pieno attraverso la banda
             var ledC = _lit ? Color.FromRgb(255, 42, 32) : Color.FromRgb(106, 32, 32);
             // A wide translucent halo goes under the thin solid line.
-            dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(80, ledC.R, ledC.G, ledC.B)), 4), Pol(c, rInArc + 1, 0), Pol(c, rOutArc - 1, 0));
-            dc.DrawLine(new Pen(new SolidColorBrush(ledC), 1.3), Pol(c, rInArc + 1, 0), Pol(c, rOutArc - 1, 0));
+            dc.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(80, ledC.R, ledC.G, ledC.B)), 4), Pol(c, rOutArc + 1, 0), Pol(c, rInArc - 1, 0));
+            dc.DrawLine(new Pen(new SolidColorBrush(ledC), 1.3), Pol(c, rOutArc + 1, 0), Pol(c, rInArc - 1, 0));
             // This matches the PushClip on the band.
             dc.Pop();
         }
