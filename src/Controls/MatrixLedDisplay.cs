@@ -119,9 +119,8 @@ public class MatrixLedDisplay : FrameworkElement
             {
                 var sep = IsOn ? SeparatorBrush : DimBrush;
                 double dh = h * Tr * 1.15;
-                // The y expression reduces to h0 - dh, so the dot sits on the shared bottom edge
-                // at any scale.
-                dc.DrawRectangle(sep, null, new Rect(x + h * Tr * 0.5, h - dh - h + (h0 - h * 7.0 / 7.0 + h), dh, dh));
+                // The dot sits on the shared bottom edge at any scale.
+                dc.DrawRectangle(sep, null, new Rect(x + h * Tr * 0.5, h0 - dh, dh, dh));
                 x += PitchFor(c, h);
                 continue;
             }
