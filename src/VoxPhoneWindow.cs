@@ -29,7 +29,7 @@ namespace CwDecoder
         /// <summary>
         /// Band count; the XAML grid is fixed at 10 columns to match.
         /// </summary>
-        private const int N = 10;
+        private const int N = VoxProcessor.Bands;
         private const double DefQ = 1.0;
         // Defaults: HF phone (SSB) profile — reduced lows, boosted clarity around 1.2–3.2 kHz, cut above 4 kHz
         private static readonly double[] DefFreq = { 100, 200, 400, 800, 1200, 1800, 2500, 3200, 4500, 7000 };
@@ -59,11 +59,11 @@ namespace CwDecoder
         private readonly TextBlock[] _tbQ = new TextBlock[N];
 
         // FFT
-        private readonly float[] _fftIn = new float[4096];
-        private readonly Complex[] _fftBuf = new Complex[4096];
-        private readonly float[] _fftWin = new float[4096];
-        private readonly double[] _fftDb = new double[2048];
-        private readonly double[] _fftSmooth = new double[2048];
+        private readonly float[] _fftIn = new float[VoxProcessor.FftSize];
+        private readonly Complex[] _fftBuf = new Complex[VoxProcessor.FftSize];
+        private readonly float[] _fftWin = new float[VoxProcessor.FftSize];
+        private readonly double[] _fftDb = new double[VoxProcessor.FftSize / 2];
+        private readonly double[] _fftSmooth = new double[VoxProcessor.FftSize / 2];
 
         public Action<bool>? Ptt { get; set; }
         public Action<bool>? AudioState { get; set; }
