@@ -420,7 +420,7 @@ namespace CwDecoder
         public void SetTx(bool on)
         {
             _tx = on;
-            btnPulse.Content = on ? "TRANSMISSION... (SPACE)" : "PTT (SPACE)";
+            btnPtt.Content = on ? "TRANSMISSION... (SPACE)" : "PTT (SPACE)";
             if (on) SetState("TX", "#000000", "#e0a800", "#ffd45a");
             else if (_waveIn != null) SetState("ATTIVO", "#3ddc84", "#06210f", "#1e5836");
             else SetState("OFF", "#ff4136", "#1b0a09", "#6a1f1b");
@@ -429,7 +429,7 @@ namespace CwDecoder
         /// <summary>
         /// Toggles from the confirmed state, not from the last request.
         /// </summary>
-        private void BtnPulse_Click(object sender, RoutedEventArgs e) => RequestPtt(!_tx);
+        private void BtnPtt_Click(object sender, RoutedEventArgs e) => RequestPtt(!_tx);
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
