@@ -149,8 +149,7 @@ public class AnalogSMeter : FrameworkElement
         _H = ActualHeight;
         // Below 120x70 nothing is drawn, not even the background.
         if (_W < 120 || _H < 70) return;
-        var dpi = VisualTreeHelper.GetDpi(this);
-        _ppd = dpi.PixelsPerDip;
+        _ppd = VisualTreeHelper.GetDpi(this).PixelsPerDip;
 
         _cx = _W / 2.0;
         // Both arcs and the needle pivot use this centre.

@@ -137,7 +137,6 @@ namespace CwDecoder.Controls
                 // scale slides. At 0.032 deg/Hz the half-window is 68 / 0.032 = 2125 Hz. For
                 // _shown = 7,030,000 the loop runs from 7,027,800 to 7,032,225.
                 long startK = (long)Math.Floor((_shown - halfHz) / 100.0) * 100;
-                double rText = rT;
                 for (long f = startK; f <= _shown + halfHz + 100; f += 100)
                 {
                     // Negative frequencies near zero are skipped. This also keeps the label
@@ -160,7 +159,7 @@ namespace CwDecoder.Controls
                         // The label is laid out upright above the centre, then rotated about the
                         // knob centre so it sits on its own tick's radius.
                         dc.PushTransform(new RotateTransform(deg, c.X, c.Y));
-                        dc.DrawText(ft, new Point(c.X - ft.Width / 2, c.Y - rText - ft.Height / 2));
+                        dc.DrawText(ft, new Point(c.X - ft.Width / 2, c.Y - rT - ft.Height / 2));
                         dc.Pop();
                     }
                 }
